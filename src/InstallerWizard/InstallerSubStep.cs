@@ -1,0 +1,13 @@
+namespace CameraStation.OnlineInstaller.InstallerWizard;
+
+internal enum InstallerSubStep
+{
+   /// <summary>
+   /// None is zero, so an unset sub-step reads as None.
+   /// </summary>
+   None,
+   DownloadVerifying,
+   DownloadUnpacking,
+   InstallerVerifying,
+   InstallerRunning,
+}

@@ -1,0 +1,11 @@
+namespace CameraStation.OnlineInstaller.Telemetering;
+
+/// <summary>
+/// Members have no explicit values, so reordering them changes their numbers.
+/// </summary>
+internal enum TelemetryCategory
+{
+   Program,
+   InstallerInitialize,
+   DownloadAndInstall,
+}
