@@ -624,7 +624,7 @@ internal class MainWindowViewModel : ObservableObject, IDisposable
                         {
                             uiUpdateStopwatch.Restart();
                             DownloadProgress = d;
-                            if (CurrentInstallerStep != InstallerStep.ApplicationDownloading)
+                            if (CurrentInstallerStep == InstallerStep.ApplicationDownloadingPaused)
                             {
                                 Log.Info("Downloading resumed");
                                 CurrentInstallerStep = InstallerStep.ApplicationDownloading;

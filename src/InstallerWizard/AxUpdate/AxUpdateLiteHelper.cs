@@ -56,6 +56,9 @@ internal static class AxUpdateLiteHelper
 
         // Overwrites the empty file that GetTempFileName created.
         File.WriteAllBytes(tempFile, Resources.axupdatelite);
+        // Outside Windows a file runs only with an execute bit, which the temp file lacks.
+        if (!OperatingSystem.IsWindows())
+            File.SetUnixFileMode(tempFile, File.GetUnixFileMode(tempFile) | UnixFileMode.UserExecute);
         return tempFile;
     }
 
