@@ -110,7 +110,7 @@ public sealed class InstallerFixture : IDisposable
             $"{{\"name\": \"test\", \"custom\": {{\"version\": \"{version}\", {fileNameField}\"executable\": \"{executable}\"}}}}");
     }
 
-    private static int FreePort()
+    public static int FreePort()
     {
         using var listener = new TcpListener(IPAddress.Loopback, 0);
         listener.Start();
