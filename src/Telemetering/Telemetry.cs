@@ -58,11 +58,7 @@ internal static class Telemetry
 
     public static void Exception(TelemetryCategory category, Exception exception, TelemetryProperties properties)
     {
-        Report(properties, p =>
-        {
-            p[nameof(TelemetryProperty.LogContext)] = category.ToString();
-            client.TrackException(exception, p);
-        });
+        Report(properties, p => client.TrackException(exception, p));
     }
 
     /// <summary>
