@@ -115,7 +115,7 @@ namespace CameraStation.OnlineInstaller.Properties {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Network Unavailable.
+        ///   Looks up a localized string similar to Insufficient disk space: {0} MiB free space is needed.
         /// </summary>
         public static string ErrorDetail_InsufficientStorage {
             get {
@@ -205,7 +205,7 @@ namespace CameraStation.OnlineInstaller.Properties {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Welcome to the CameraStation Setup Wizard.
+        ///   Looks up a localized string similar to Welcome to the CameraStation {0} Setup Wizard.
         /// </summary>
         public static string InfoText_Welcome {
             get {
@@ -233,7 +233,7 @@ namespace CameraStation.OnlineInstaller.Properties {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Downloading installer. . ..
+        ///   Looks up a localized string similar to Unpacking installer. . ..
         /// </summary>
         public static string ProgressBar_Text_DownloadUnpacking {
             get {
