@@ -91,12 +91,6 @@ public static class UpdateServerApp
     {
         await using var package = File.OpenRead(packagePath);
         long start = context.Request.GetTypedHeaders().Range?.Ranges.FirstOrDefault()?.From ?? 0;
-        if (start >= package.Length && start > 0)
-        {
-            context.Response.StatusCode = StatusCodes.Status416RangeNotSatisfiable;
-            return;
-        }
-
         context.Response.Headers.AcceptRanges = "bytes";
         if (start > 0)
         {
