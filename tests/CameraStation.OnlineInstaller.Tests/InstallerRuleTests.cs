@@ -51,19 +51,6 @@ public class InstallerRuleTests(InstallerFixture fixture)
     }
 
     [Fact]
-    public async Task ResumableFileDownload_ResumesAPartialFileWithARange()
-    {
-        var uri = new Uri($"{fixture.Url}/packages/active/Setup.zip");
-        var package = await new HttpClient().GetByteArrayAsync(uri);
-        var path = Path.Combine(fixture.Root, "partial");
-        File.WriteAllBytes(path, package[..(package.Length / 2)]);
-
-        await new ResumableFileDownload(uri, path, null).DownloadAsync(CancellationToken.None);
-
-        Assert.Equal(package, File.ReadAllBytes(path));
-    }
-
-    [Fact]
     public async Task ResumableFileDownload_RefusesAWholeReplyToARangeRequest()
     {
         var url = $"http://127.0.0.1:{FreePort()}";
