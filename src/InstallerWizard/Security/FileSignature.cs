@@ -1,5 +1,7 @@
 using System;
 using System.Linq;
+using System.Runtime.InteropServices;
+using System.Runtime.Versioning;
 using System.Security.Cryptography.X509Certificates;
 using Axis.Core.Logging;
 using CameraStation.OnlineInstaller.InstallerWizard.Exceptions;
@@ -32,6 +34,12 @@ internal static class FileSignature
             // general catch wraps that as FileCertificateException.
             var certificate = new X509Certificate2(X509Certificate.CreateFromSignedFile(filePath));
             ValidateSignatureInternal(certificate);
+            // The signer certificate alone says nothing of the content, so Windows checks that the
+            // signature matches the file. Other systems have no Authenticode.
+            if (OperatingSystem.IsWindows() && !IsFileSignatureValid(filePath))
+            {
+                throw new FileCertificateException("Invalid file signature");
+            }
             Log.Info("File signature validated");
         }
         catch (FileCertificateException e)
@@ -81,4 +89,69 @@ internal static class FileSignature
     }
 
     private static bool IncorrectSubjectNameOnCertificate(X509Certificate2 certificate) => certificate.SubjectName.Name != CorrectAxisSubjectName;
+
+    /// <summary>
+    /// Verifies the file's Authenticode signature against its content, with no revocation check and
+    /// no network request, like the chain check.
+    /// </summary>
+    [SupportedOSPlatform("windows")]
+    private static bool IsFileSignatureValid(string filePath)
+    {
+        var fileInfo = new WinTrustFileInfo { StructSize = Marshal.SizeOf<WinTrustFileInfo>(), FilePath = filePath };
+        IntPtr fileInfoPointer = Marshal.AllocHGlobal(fileInfo.StructSize);
+        try
+        {
+            Marshal.StructureToPtr(fileInfo, fileInfoPointer, false);
+            var trustData = new WinTrustData
+            {
+                StructSize = Marshal.SizeOf<WinTrustData>(),
+                UiChoice = WtdUiNone,
+                UnionChoice = WtdChoiceFile,
+                FileInfo = fileInfoPointer,
+                ProvFlags = WtdRevocationCheckNone | WtdCacheOnlyUrlRetrieval
+            };
+            return WinVerifyTrust(IntPtr.Zero, WinTrustActionGenericVerifyV2, ref trustData) == 0;
+        }
+        finally
+        {
+            Marshal.DestroyStructure<WinTrustFileInfo>(fileInfoPointer);
+            Marshal.FreeHGlobal(fileInfoPointer);
+        }
+    }
+
+    private const int WtdUiNone = 2;
+    private const int WtdChoiceFile = 1;
+    private const int WtdRevocationCheckNone = 0x10;
+    private const int WtdCacheOnlyUrlRetrieval = 0x1000;
+    private static readonly Guid WinTrustActionGenericVerifyV2 = new("00AAC56B-CD44-11D0-8CC2-00C04FC295EE");
+
+    [DllImport("wintrust.dll", ExactSpelling = true)]
+    private static extern int WinVerifyTrust(IntPtr window, [MarshalAs(UnmanagedType.LPStruct)] Guid action, ref WinTrustData data);
+
+    [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
+    private struct WinTrustFileInfo
+    {
+        public int StructSize;
+        public string FilePath;
+        public IntPtr FileHandle;
+        public IntPtr KnownSubject;
+    }
+
+    [StructLayout(LayoutKind.Sequential)]
+    private struct WinTrustData
+    {
+        public int StructSize;
+        public IntPtr PolicyCallbackData;
+        public IntPtr SipClientData;
+        public int UiChoice;
+        public int RevocationChecks;
+        public int UnionChoice;
+        public IntPtr FileInfo;
+        public int StateAction;
+        public IntPtr StateData;
+        public IntPtr UrlReference;
+        public int ProvFlags;
+        public int UiContext;
+        public IntPtr SignatureSettings;
+    }
 }
