@@ -1,3 +1,4 @@
+using System;
 using System.Globalization;
 using System.IO;
 using System.IO.Compression;
@@ -125,7 +126,9 @@ internal static class FileHelper
         {
             FileName = "msiexec",
             Verb = "runas",
-            UseShellExecute = false
+            // The runas verb, which asks for elevation, is the Windows shell's, and only the shell
+            // applies a verb.
+            UseShellExecute = OperatingSystem.IsWindows()
         };
         // ArgumentList quotes each entry as needed, so a setup path containing spaces stays one
         // argument.
