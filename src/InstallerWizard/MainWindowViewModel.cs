@@ -421,7 +421,7 @@ internal class MainWindowViewModel : ObservableObject, IDisposable
 
             // Check if the disk space is enough for the downloaded file and extractions
             if (FileHelper.TryGetTempDirFreeDiskSpace(out long availableDiskSpace))
-                if (SetupManifest.Custom.Length != 0 && SetupManifest.Custom.Length > availableDiskSpace*2)
+                if (SetupManifest.Custom.Length != 0 && SetupManifest.Custom.Length * 2 > availableDiskSpace)
                     throw new InsufficientDiskSpaceException("Not enough disk space to download and extract the installer", SetupManifest.Custom.Length, availableDiskSpace);
 
             CurrentInstallerStep = InstallerStep.Welcome;
