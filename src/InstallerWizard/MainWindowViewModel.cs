@@ -700,7 +700,9 @@ internal class MainWindowViewModel : ObservableObject, IDisposable
                 CurrentInstallerSubStep = InstallerSubStep.None;
 
                 // The archive is no longer needed after extraction. The executable path returned
-                // below is what gets installed.
+                // below is what gets installed. It is closed first, since an open file that is not
+                // shared for deleting cannot be deleted.
+                file.Dispose();
                 FileHelper.TryDeleteFile(filePath);
 
                 // The executable named in the manifest is resolved inside the extraction directory
