@@ -769,7 +769,7 @@ internal class MainWindowViewModel : ObservableObject, IDisposable
                 default:
                     Log.Warn("MSI installer reported: Failed");
                     CurrentInstallerStep = InstallerStep.ApplicationFailed;
-                    telemetryProperties.Add(TelemetryProperty.InstallationResult, TelemetryResultType.MsiAborted.ToString());
+                    telemetryProperties.Add(TelemetryProperty.InstallationResult, TelemetryResultType.Failed.ToString());
                     break;
             }
             CurrentInstallerSubStep = InstallerSubStep.None;
