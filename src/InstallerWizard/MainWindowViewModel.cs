@@ -474,7 +474,7 @@ internal class MainWindowViewModel : ObservableObject, IDisposable
             Telemetry.Exception(TelemetryCategory.InstallerInitialize, ex, telemetryProperties);
 
             TelemetryProperties telemetryEventProperties = new() { { TelemetryProperty.InstallationResult, TelemetryResultType.Failed.ToString() } };
-            Telemetry.Event(TelemetryCategory.InstallerInitialize, "InstallerCompleted", telemetryEventProperties);
+            Telemetry.Event(TelemetryCategory.InstallerInitialize, TelemetryConstants.InstallerCompleted, telemetryEventProperties);
 
             CurrentInstallerStep = InstallerStep.ApplicationFailed;
         }
@@ -568,7 +568,7 @@ internal class MainWindowViewModel : ObservableObject, IDisposable
             CanProceed = true;
             // The completion event is always sent, with whatever result was recorded on the path
             // taken: Completed, MsiAborted, Aborted or Failed.
-            Telemetry.Event(TelemetryCategory.DownloadAndInstall, "InstallerCompleted", telemetryProperties);
+            Telemetry.Event(TelemetryCategory.DownloadAndInstall, TelemetryConstants.InstallerCompleted, telemetryProperties);
 
             // Remove the temp file after complete
             FileHelper.TryDeleteFile(filePath);
