@@ -1,5 +1,4 @@
 using System;
-using System.Globalization;
 using System.IO;
 using System.IO.Compression;
 using System.Threading.Tasks;
@@ -79,10 +78,9 @@ internal static class FileHelper
     {
         long zipSize = new FileInfo(zipPath).Length;
 
-        bool retrieveSuccess = TryGetTempDirFreeDiskSpace(out long availableDiskSpace);
         // Compares against the compressed archive size on the temp drive. If free space cannot be
         // read, extraction goes ahead without the check.
-        if (retrieveSuccess &&
+        if (TryGetTempDirFreeDiskSpace(out long availableDiskSpace) &&
             availableDiskSpace < zipSize)
         {
             throw new InsufficientDiskSpaceException("Not enough disk space to extract the installer archive",
@@ -96,7 +94,7 @@ internal static class FileHelper
 
     public static string GetVerifiedFullPath(string directory, string fileName)
     {
-        Log.Info($"Finding installer file");
+        Log.Info("Finding installer file");
         if (string.IsNullOrWhiteSpace(fileName))
         {
             throw new FileNotFoundException("Installer file has not been specified");
@@ -118,8 +116,8 @@ internal static class FileHelper
         Log.Info("Running MSI installer");
         // Passed to msiexec as a public property: 1 when the user consented, 0 otherwise.
         string feedbackPermissionArgument = enableTelemetry
-            ? string.Format(CultureInfo.InvariantCulture, "FEEDBACKPERMISSION=1")
-            : string.Format(CultureInfo.InvariantCulture, "FEEDBACKPERMISSION=0");
+            ? "FEEDBACKPERMISSION=1"
+            : "FEEDBACKPERMISSION=0";
 
         using var process = new System.Diagnostics.Process();
         process.StartInfo = new System.Diagnostics.ProcessStartInfo

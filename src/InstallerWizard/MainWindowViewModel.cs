@@ -519,7 +519,7 @@ internal class MainWindowViewModel : ObservableObject, IDisposable
             // installer's return code. No exception here means the step is already decided.
             await Task.Run(() => InstallFile(filePath, telemetryProperties));
 
-            Log.Info($"Finished download and installation");
+            Log.Info("Finished download and installation");
         }
         catch (OperationCanceledException)
         {
@@ -679,7 +679,7 @@ internal class MainWindowViewModel : ObservableObject, IDisposable
 
     private string ExtractFromArchive(string filePath, out string dirPath)
     {
-        Log.Info($"Downloaded file is a ZIP file. Extraction required.");
+        Log.Info("Downloaded file is a ZIP file. Extraction required.");
 
         // A random name under the temp directory gives each run its own extraction directory. The
         // catch block below removes it on any failure.

@@ -128,9 +128,7 @@ internal class ResumableFileDownload(Uri downloadUri, string filePath, IProgress
     {
         try
         {
-            var fileInfo = new FileInfo(filePath);
-            var length = fileInfo.Length;
-            ContentDownloaded = length;
+            ContentDownloaded = new FileInfo(filePath).Length;
         }
         catch (Exception e)
         {
