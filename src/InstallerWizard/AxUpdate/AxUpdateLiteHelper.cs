@@ -39,9 +39,9 @@ internal static class AxUpdateLiteHelper
         {
             // Holding the file open with read-only sharing stops other writers between the
             // signature check and the launch.
-            using var ms = new FileStream(tempFile, FileMode.Open, FileAccess.Read, FileShare.Read);
-            FileSignature.ValidateSignature(ms.Name);
-            return DownloadSetupManifest(ms.Name);
+            using var file = new FileStream(tempFile, FileMode.Open, FileAccess.Read, FileShare.Read);
+            FileSignature.ValidateSignature(file.Name);
+            return DownloadSetupManifest(file.Name);
         }
         finally
         {
@@ -96,32 +96,32 @@ internal static class AxUpdateLiteHelper
             {
                 // Non-JSON lines throw JsonException and are skipped. A JSON object without Custom
                 // also throws, because of JsonRequired.
-                var json = JsonSerializer.Deserialize<SetupManifest>(axUpdateOutput, SourceGenOption);
-                if (json is null)
+                var setupManifest = JsonSerializer.Deserialize<SetupManifest>(axUpdateOutput, SourceGenOption);
+                if (setupManifest is null)
                 {
                     continue;
                 }
 
                 // ManifestException is not a JsonException, so a parsed manifest with a missing
                 // field ends the search instead of being skipped.
-                if (json.Custom.DownloadUrl is null)
+                if (setupManifest.Custom.DownloadUrl is null)
                 {
                     throw new ManifestException("Manifest does not contain a download URL", "DownloadUrl", output);
                 }
 
-                if (string.IsNullOrWhiteSpace(json.Custom.FileName))
+                if (string.IsNullOrWhiteSpace(setupManifest.Custom.FileName))
                 {
                     throw new ManifestException("Manifest does not contain a file name", "FileName", output);
                 }
 
-                if (string.IsNullOrWhiteSpace(json.Custom.Sha512))
+                if (string.IsNullOrWhiteSpace(setupManifest.Custom.Sha512))
                 {
                     throw new ManifestException("Manifest does not contain a SHA512 hash", "Sha512", output);
                 }
 
-                LogManifestData(json);
+                LogManifestData(setupManifest);
 
-                return json;
+                return setupManifest;
             }
             catch (JsonException)
             {

@@ -30,11 +30,11 @@ internal class InstrumentationKeyService : IInstrumentationKeyService
     public string GetInstrumentationKey(DeploymentEnvironment deploymentEnvironment)
     {
         bool success = TryDecrypt(
-            GetEncryptedInstrumentationKey(deploymentEnvironment), out string decryptedTagKey);
+            GetEncryptedInstrumentationKey(deploymentEnvironment), out string instrumentationKey);
 
         if (success)
         {
-            return decryptedTagKey;
+            return instrumentationKey;
         }
 
         throw Asserter.FailException("The instrumentation key for the current deployment environment: " +
@@ -156,17 +156,17 @@ internal class InstrumentationKeyService : IInstrumentationKeyService
     private static string GetSecret(string body)
     {
         string secret = string.Empty;
-        int codeVisitsToGenerate = 0;
+        int charactersToCopy = 0;
         foreach (char c in body)
         {
-            if (codeVisitsToGenerate > 0)
+            if (charactersToCopy > 0)
             {
                 secret += c;
-                codeVisitsToGenerate--;
+                charactersToCopy--;
             }
-            else if (int.TryParse(c.ToString(), out int index))
+            else if (int.TryParse(c.ToString(), out int runLength))
             {
-                codeVisitsToGenerate += index;
+                charactersToCopy += runLength;
             }
         }
 
