@@ -1,6 +1,3 @@
-using Avalonia;
-using Avalonia.Controls;
-
 namespace CameraStation.OnlineInstaller.InstallerWizard;
 
 /// <summary>

@@ -7,7 +7,6 @@ using Axis.Core.Contracts;
 using Axis.Core.DependencyInjection;
 using Axis.Core.Logging;
 using CameraStation.OnlineInstaller.Telemetering.Environments;
-using Log = Axis.Core.Logging.Log;
 
 namespace CameraStation.OnlineInstaller.Telemetering.Private;
 
