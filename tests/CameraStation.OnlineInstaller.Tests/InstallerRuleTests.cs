@@ -12,7 +12,7 @@ using static CameraStation.OnlineInstaller.Tests.InstallerFixture;
 namespace CameraStation.OnlineInstaller.Tests;
 
 /// <summary>
-/// The rules and error paths that the download and install jobs rest on.
+/// The rules and error paths that downloading and installing rest on.
 /// </summary>
 [Collection(nameof(InstallerFixture))]
 public class InstallerRuleTests(InstallerFixture fixture)

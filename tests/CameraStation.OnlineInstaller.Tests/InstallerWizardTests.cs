@@ -7,10 +7,10 @@ using static CameraStation.OnlineInstaller.Tests.InstallerFixture;
 namespace CameraStation.OnlineInstaller.Tests;
 
 /// <summary>
-/// One test a job, through the view model as App creates it.
+/// What the user does in the wizard, through the view model as App creates it.
 /// </summary>
 [Collection(nameof(InstallerFixture))]
-public class JobTests(InstallerFixture fixture)
+public class InstallerWizardTests(InstallerFixture fixture)
 {
     [Fact]
     public async Task Start_ShowsWelcomeWithTheActiveTracksVersion()
