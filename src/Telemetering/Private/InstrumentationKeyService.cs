@@ -28,10 +28,8 @@ internal class InstrumentationKeyService : IInstrumentationKeyService
     /// </summary>
     public string GetInstrumentationKey(DeploymentEnvironment deploymentEnvironment)
     {
-        bool success = TryDecrypt(
-            GetEncryptedInstrumentationKey(deploymentEnvironment), out string instrumentationKey);
-
-        if (success)
+        if (TryDecrypt(
+            GetEncryptedInstrumentationKey(deploymentEnvironment), out string instrumentationKey))
         {
             return instrumentationKey;
         }
